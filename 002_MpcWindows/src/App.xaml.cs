@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Mpc.Windows;
+
+public partial class App : Application { }
