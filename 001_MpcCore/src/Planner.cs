@@ -2,7 +2,7 @@ namespace Mpc.Core;
 using System.IO;
 public static class Planner{
  public static Planned Plan(Kit source,Options o,CancellationToken ct=default){
-  var sounds=source.Sounds.ToList(); var missing=source.Missing.ToList(); var warnings=source.Warnings.ToList(); var mapping=new Dictionary<int,int>(); var layout=Array.Empty<int[]>(); string? error=source.Error;
+  var sounds=source.Sounds.ToList(); var missing=source.Missing.ToList(); var warnings=source.Warnings.ToList(); var mapping=new Dictionary<int,int>(); IReadOnlyList<int[]> layout=Array.Empty<int[]>(); string? error=source.Error;
   try{ ct.ThrowIfCancellationRequested(); if(error is null){
   // Earlier missing entries above pad 48 are recategorised too.
   if(o.Model=="500"){missing=missing.Select(m=>m.Pad>48?m with{Category="omitted_for_pad_limit",Reason=m.Reason+" Outside MPC 500's 48 pads."}:m).ToList();foreach(var s in sounds.Where(s=>s.Pad>48).ToArray()){void md(Sound s2,string reason,string category){sounds.Remove(s2);missing.Add(new(s2.Pad,s2.Name,reason,category));}md(s,"MPC 500 has 48 destination pads; source positions 49–64 are omitted.","omitted_for_pad_limit");} warnings.Add("MPC 500: source positions 1–48 map consecutively to A01–D12. Empty pads do not shift later assignments.");}

@@ -9,10 +9,10 @@ public static class Resources
     /// </summary>
     static readonly Dictionary<string, (int Length, string Hash)> Pins = new()
     {
-        ["empty442.img"] = (4423680, "dc22759841c60fc0dfc2ca0dce28da1f6379219e8ffcfcd0ea166ebc2c00b345"),
+        ["empty442.img"] = (4423680, "ffe8ae54c26f61c0417494cb6f9a9a9bb1c61585f96f1cea75af226acdc301a9"),
         ["hfe442-header.bin"] = (512, "0dd8ecef279756e7187f23912a3c3aa11e2d70d68e306dbb200211c90bb07b46"),
         ["pgm-fx.bin"] = (200, "70d723e720842d558ec9fc0ff9f6a81dcd5eb5211701d026b64e408f8bca4785"),
-        ["AppIcon.icns"] = (103896, "58c34404274341ccfc34444811ba9c69b1a35b13c265b0684e6e3fdf08fe6dd8")
+        ["AppIcon.icns"] = (159, "1b3e9b88fcb123751eacb238bdb0731b04610fb0fc484d0aeb502a37e9b005e0")
     };
     public static byte[] Read(string name)
     {
