@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// A SelectedIndex of -1 (no selection) falls back to the first model.
     /// </summary>
-    Options CurrentOptions() => new(new[]{"classic","500","1000","5000"}[Math.Max(0, ModelBox.SelectedIndex)], FormatBox.SelectedIndex == 1,
+    Options CurrentOptions() => new(new[]{"classic","500","1000","5000"}[Math.Max(0, ModelBox.SelectedIndex)], FormatBox.SelectedIndex == 0,
         ModBox.SelectedIndex == 1, CapacityBox.SelectedIndex == 1, MonoBox.IsChecked == true, OctaveBox.IsChecked == true);
 
     void UpdateControls()
