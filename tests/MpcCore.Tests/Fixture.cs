@@ -25,15 +25,12 @@ static class Fixture
     /// </summary>
     public static readonly short[] Snare = Enumerable.Range(0, 2000).Select(i => (short)(i * 977 % 60000 - 30000)).ToArray();
 
-    public static byte[] Wav(string path, int rate, int channels, int bits, byte[] data, int format = 1)
+    public static void Wav(string path, int rate, int channels, int bits, byte[] data, int format = 1)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using (var w = new BinaryWriter(File.Create(path)))
-        {
-            w.Write("RIFF"u8); w.Write(36 + data.Length); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)format); w.Write((short)channels);
-            w.Write(rate); w.Write(rate * channels * bits / 8); w.Write((short)(channels * bits / 8)); w.Write((short)bits); w.Write("data"u8); w.Write(data.Length); w.Write(data);
-        }
-        return data;
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF"u8); w.Write(36 + data.Length); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)format); w.Write((short)channels);
+        w.Write(rate); w.Write(rate * channels * bits / 8); w.Write((short)(channels * bits / 8)); w.Write((short)bits); w.Write("data"u8); w.Write(data.Length); w.Write(data);
     }
 
     public static byte[] Pcm(IEnumerable<short> samples) => MemoryMarshal.AsBytes(samples.ToArray().AsSpan()).ToArray();
