@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             ExpansionTitle.Text=loaded.Title; SourcePath.Text=loaded.Root; Artwork.Source=null;
             // Unreadable artwork only updates the status text; loading continues without the
             // image.
-            if (loaded.Artwork!=null) try { Artwork.Source=Image(File.ReadAllBytes(loaded.Artwork)); } catch (Exception error) when (error is IOException or NotSupportedException or FileFormatException) { StatusText.Text="Artwork unavailable: "+error.Message; }
+            if (loaded.Artwork!=null) try { Artwork.Source=Image(File.ReadAllBytes(loaded.Artwork)); } catch (Exception error) when (error is IOException or UnauthorizedAccessException or NotSupportedException or FileFormatException) { StatusText.Text="Artwork unavailable: "+error.Message; }
             await Replan(ct);
             StatusText.Text=$"Loaded {loaded.Programs.Count} programs.";
         });
