@@ -5,7 +5,7 @@ namespace Mpc.Core;
 /// </summary>
 public sealed record Kit(string Path, string Hash, string Name, string Code,
     IReadOnlyList<Sound> Sounds, IReadOnlyList<MissingSample> Missing, IReadOnlyList<string> Warnings, string? Error = null);
-public sealed record Expansion(string Root, string Title, string Artwork, IReadOnlyList<Kit> Programs);
+public sealed record Expansion(string Root, string Title, string? Artwork, IReadOnlyList<Kit> Programs);
 /// <summary>
 /// Error has no default here, unlike Kit, so every plan states one explicitly.
 /// </summary>
