@@ -29,7 +29,7 @@ public sealed record Options(
     /// WAV size is a 44-byte header, 68 more when looped, and 2 bytes per sample per channel; e.g.
     /// 1000 stereo frames looped give 4112. checked throws OverflowException instead of wrapping.
     /// </summary>
-    public int SampleSize(Sound s) => Wav ? checked(44 + (s.Loop ? 68 : 0) + checked(s.End - s.Start) * (Mono ? 1 : s.Wave.Channels) * 2) : checked(42 + StoredAudio.For(s, Pitch(s)).Frames * (Mono ? 1 : s.Wave.Channels) * 2);
+    public int SampleSize(Sound s) => Wav ? checked(44 + (s.Loop ? 68 : 0) + (s.End - s.Start) * (Mono ? 1 : s.Wave.Channels) * 2) : checked(42 + StoredAudio.For(s, Pitch(s)).Frames * (Mono ? 1 : s.Wave.Channels) * 2);
 }
 
 public sealed record Wave(string Path, int Channels, int Bits, int Encoding, double? FloatPeak, int SourceFrames, int Rate, int Offset, int Length, string Hash)
