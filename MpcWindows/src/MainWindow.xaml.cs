@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         ready = true;
         Loaded += (_, _) =>
         {
-            try { Mpc.Core.Resources.VerifyAll(); var logo=Image(Mpc.Core.Resources.IconPng()); AppLogo.Source=Icon=logo; resourcesValid=true; }
+            try { Mpc.Core.Resources.VerifyAll(); AppLogo.Source=Icon=Image(Mpc.Core.Resources.IconPng()); resourcesValid=true; }
             catch (Exception error) { StatusText.Text = error.Message; }
             UpdateControls();
         };
